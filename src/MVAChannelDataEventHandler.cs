@@ -1,0 +1,6 @@
+using Evritra.Voice.Common;
+
+namespace Evritra.Voice.Message
+{
+    public delegate void MVAChannelDataEventHandler(ClientContext ctx, byte[] data,ushort serialnum);
+}

@@ -1,0 +1,5 @@
+namespace Evritra.Voice.Message
+{
+    public delegate void MVAChannelNotifyEventHandler(ChannelEvent evt, object data);
+
+}
