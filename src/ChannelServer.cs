@@ -86,8 +86,9 @@ namespace Evritra.Voice.Message
         /// </summary>
         private UInt16 _lastSerialnum;
 
-        internal event ChannelNotifyEventHandler ChannelNotifyEvent;
-        internal event ChannelMessageEventHandler ChannelMessageEvent;
+        internal event MVAChannelNotifyEventHandler ChannelNotifyEvent;
+        internal event MVAChannelMessageEventHandler ChannelMessageEvent;
+        internal event MVAChannelDataEventHandler ChannelDataEvent;
 
         private ChannelServer()
         {

@@ -40,19 +40,19 @@ namespace Evritra.Voice.Message
 
 		public bool Initial()
 		{
-			MVAChannelServer.Instance.ChannelMessageEvent += OnChannelMessageEvent;
-			MVAChannelServer.Instance.ChannelDataEvent += OnChannelDataEvent;
-			MVAChannelServer.Instance.ChannelNotifyEvent += OnChannelNotifyEvent;
-			MVAChannelServer.Instance.StartChannel();
+			ChannelServer.Instance.ChannelMessageEvent += OnChannelMessageEvent;
+			ChannelServer.Instance.ChannelDataEvent += OnChannelDataEvent;
+			ChannelServer.Instance.ChannelNotifyEvent += OnChannelNotifyEvent;
+			ChannelServer.Instance.StartChannel();
 			return true;
 		}
 
 		public void Uninitial()
 		{
-			MVAChannelServer.Instance.StopChannel();
-			MVAChannelServer.Instance.ChannelNotifyEvent -= OnChannelNotifyEvent;
-			MVAChannelServer.Instance.ChannelDataEvent -= OnChannelDataEvent;
-			MVAChannelServer.Instance.ChannelMessageEvent -= OnChannelMessageEvent;
+			ChannelServer.Instance.StopChannel();
+			ChannelServer.Instance.ChannelNotifyEvent -= OnChannelNotifyEvent;
+			ChannelServer.Instance.ChannelDataEvent -= OnChannelDataEvent;
+			ChannelServer.Instance.ChannelMessageEvent -= OnChannelMessageEvent;
 		}
 
 		public bool IsClientRegistered(ClientType clientType)
@@ -93,8 +93,8 @@ namespace Evritra.Voice.Message
 												Result = false,
 												ResultCode = (int)ResultCode.ReigsterCertificateError
 											});
-											MVAChannelServer.Instance.ResponseMessage(ctx, m, serialnum, false);
-											MVAChannelServer.Instance.ReleaseClientContext(ctx);
+											ChannelServer.Instance.ResponseMessage(ctx, m, serialnum, false);
+											ChannelServer.Instance.ReleaseClientContext(ctx);
 											return;
 										}
 
@@ -106,8 +106,8 @@ namespace Evritra.Voice.Message
 												Result = false,
 												ResultCode = (int)ResultCode.ClientTypeNotSupported
 											});
-											MVAChannelServer.Instance.ResponseMessage(ctx, m, serialnum, false);
-											MVAChannelServer.Instance.ReleaseClientContext(ctx);
+											ChannelServer.Instance.ResponseMessage(ctx, m, serialnum, false);
+											ChannelServer.Instance.ReleaseClientContext(ctx);
 											return;
 										}
 
@@ -115,7 +115,7 @@ namespace Evritra.Voice.Message
 										{
 											// kicked out old register
 											this._registeredClientList[type].ClientType = ClientType.INVALID_CLIENT;
-											MVAChannelServer.Instance.ReleaseClientContext(this._registeredClientList[type]);
+											ChannelServer.Instance.ReleaseClientContext(this._registeredClientList[type]);
 											this._registeredClientList.Remove(type);
 										}
 										else if(type != ClientType.COMMON_MONITOR_CLIENT)
@@ -126,8 +126,8 @@ namespace Evritra.Voice.Message
 												Result = false,
 												ResultCode = (int)ResultCode.ClientTypeCapacityFull
 											});
-											MVAChannelServer.Instance.ResponseMessage(ctx, m, serialnum, false);
-											MVAChannelServer.Instance.ReleaseClientContext(ctx);
+											ChannelServer.Instance.ResponseMessage(ctx, m, serialnum, false);
+											ChannelServer.Instance.ReleaseClientContext(ctx);
 											return;
 										}
 
@@ -141,7 +141,7 @@ namespace Evritra.Voice.Message
 											Result = true,
 											ResultCode = (int)ResultCode.Success
 										});
-										MVAChannelServer.Instance.ResponseMessage(ctx, message2, serialnum, false);
+										ChannelServer.Instance.ResponseMessage(ctx, message2, serialnum, false);
 										NotifyEvent?.Invoke(MessageNotify.ClientLogin, type, ctx, 0);
 									}
 								}
@@ -150,7 +150,7 @@ namespace Evritra.Voice.Message
 
 							if (ctx.ClientType == ClientType.INVALID_CLIENT)
 							{
-								MVAChannelServer.Instance.ReleaseClientContext(ctx);
+								ChannelServer.Instance.ReleaseClientContext(ctx);
 								return;
 							}
 							MessageEventV2?.Invoke(ctx.ClientType, msg, serialnum);
@@ -170,7 +170,7 @@ namespace Evritra.Voice.Message
 		{
 			if (ctx.ClientType == ClientType.INVALID_CLIENT)
 			{
-				MVAChannelServer.Instance.ReleaseClientContext(ctx);
+				ChannelServer.Instance.ReleaseClientContext(ctx);
 				return;
 			}
 			if (!ctx.IsRegistered)

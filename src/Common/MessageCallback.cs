@@ -1,0 +1,4 @@
+namespace Evritra.Voice.Common
+{
+    public delegate void MessageCallback(MsgFinishReason reason, string message);
+}

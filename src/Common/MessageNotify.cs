@@ -1,0 +1,10 @@
+namespace Evritra.Voice.Common
+{
+    public enum MessageNotify
+    {
+        ClientLogin,
+        ClientLogout,
+        ServerStart,
+        ServerStop,
+    }
+}

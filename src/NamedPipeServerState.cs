@@ -1,0 +1,9 @@
+namespace Evritra.Voice.Message
+{
+    public enum NamedPipeServerState
+    {
+        unstart,
+        starting,
+        started,
+    }
+}
