@@ -313,7 +313,8 @@ namespace Evritra.Voice.Message
                     var newBuffer = ChannelPackage.PackageBuffer(packetType, serialnum, buf, buf.Length);
                     Logger.Instance.Debug(ClassName, "ResponseMessage",
                         string.Format("buffer len [{0}]", newBuffer.Length));
-                    ctx.Client.WriteAsync(newBuffer, 0, newBuffer.Length);
+                    // Written before returning, so a release right after it cannot cut the frame.
+                    ctx.Client.Write(newBuffer, 0, newBuffer.Length);
 
                     return true;
                 }
@@ -363,10 +364,12 @@ namespace Evritra.Voice.Message
                     pipeSecurity.AddAccessRule(new PipeAccessRule(networkUser, PipeAccessRights.FullControl, AccessControlType.Deny));
 
                     // The Asynchronous option lets BeginWaitForConnection and BeginRead complete
-                    // on callbacks; MaxServer caps this name at one instance.
+                    // on callbacks; MaxServer caps this name at one instance. Access rules apply on
+                    // Windows only: elsewhere the pipe refuses any PipeSecurity.
                     var namedPipeServer = new NamedPipeServerStream(_pipeName, PipeDirection.InOut,
                         MaxServer, PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
-                        MaxBufferSize, MaxBufferSize, pipeSecurity, System.IO.HandleInheritability.None);
+                        MaxBufferSize, MaxBufferSize, Environment.OSVersion.Platform == PlatformID.Win32NT ? pipeSecurity : null,
+                        System.IO.HandleInheritability.None);
 
                     // Only the newest listener is kept, so StopChannel disposes the instance that
                     // is currently waiting.
@@ -552,7 +555,7 @@ namespace Evritra.Voice.Message
                     }
                     string msgContent = Encoding.UTF8.GetString(buffer, 0, buffer.Length);
 
-                    // Types other than the four handled here are consumed from the cache and
+                    // Types other than the five handled here are consumed from the cache and
                     // dropped.
                     PackageType pkgType = (PackageType)hdr.type;
                     switch (pkgType)
@@ -587,6 +590,12 @@ namespace Evritra.Voice.Message
                                     Logger.Instance.Warn(ClassName, "NamedPipeReadCallback", 
                                         string.Format("Response no callback serialnum {0}", hdr.serialnum));
                                 }
+                            }
+                            break;
+                        case PackageType.Data:
+                            if (this.ChannelDataEvent != null)
+                            {
+                                Task.Run(() => ChannelDataEvent(ctx, buffer, hdr.serialnum));
                             }
                             break;
                     }
