@@ -77,6 +77,10 @@ namespace Evritra.Voice.Message
         /// the top of each loop pass and set when the client list empties or the channel stops.
         /// </summary>
         private EventWaitHandle _namedPipeListenDone;
+        /// <summary>
+        /// Listener thread of the last start; StopChannel waits for it to end.
+        /// </summary>
+        private Thread _acceptClientThread;
 
         // message callback 
         private Dictionary<UInt16, MessageCallbackItem> _messageCbList;
@@ -187,12 +191,12 @@ namespace Evritra.Voice.Message
             _namedPipeServerState = NamedPipeServerState.starting;
             _isNamedPipeServerExit = false;
 
-            var acceptClientThread = new Thread(AcceptClientProc)
+            _acceptClientThread = new Thread(AcceptClientProc)
             {
                 Name = "NamedPipeListen",
                 IsBackground = true,
             };
-            acceptClientThread.Start(null);
+            _acceptClientThread.Start(null);
 
             return true;
         }
@@ -214,6 +218,9 @@ namespace Evritra.Voice.Message
             // Clearing the client list raises CollectionChanged with a count of zero, which sets
             // the already-open gate again.
             RemoveAllClientContext();
+            // Stopped is raised by the listener thread as it ends, so it has reached the
+            // subscribers by the time this returns.
+            _acceptClientThread?.Join();
 
             _namedPipeServerState = NamedPipeServerState.unstart;
 
@@ -352,6 +359,11 @@ namespace Evritra.Voice.Message
                     // The gate is reset before the new instance exists, so a set left over from an
                     // earlier disconnect cannot make this pass fall straight through.
                     _namedPipeListenDone.Reset();
+                    // A StopChannel that set the gate before this reset has already set the exit flag.
+                    if (_isNamedPipeServerExit)
+                    {
+                        break;
+                    }
 
                     // Allow authenticated users, deny network
                     var allowEveryone = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
@@ -813,14 +825,17 @@ namespace Evritra.Voice.Message
                     }
 
                     // The stream is closed even if the context turns out not to be in the list.
-                    if (ctx.Client != null)
+                    // Client is cleared first, so the read that the close completes stops without
+                    // raising Disconnect.
+                    var client = ctx.Client;
+                    ctx.Client = null;
+                    if (client != null)
                     {
-                        if (ctx.Client.IsConnected)
+                        if (client.IsConnected)
                         {
-                            ctx.Client.Disconnect();
+                            client.Disconnect();
                         }
-                        ctx.Client.Dispose();
-                        ctx.Client = null;
+                        client.Dispose();
                     }
 
                     ClientContext item = _clientContexts.FirstOrDefault(info => info.Id.Equals(ctx.Id, StringComparison.OrdinalIgnoreCase));
@@ -859,14 +874,16 @@ namespace Evritra.Voice.Message
                 {
                     foreach (var ctx in _clientContexts)
                     {
-                        if (ctx.Client != null)
+                        // Cleared first, as in RemoveClientContext, so no Disconnect is raised.
+                        var client = ctx.Client;
+                        ctx.Client = null;
+                        if (client != null)
                         {
-                            if (ctx.Client.IsConnected)
+                            if (client.IsConnected)
                             {
-                                ctx.Client.Disconnect();
+                                client.Disconnect();
                             }
-                            ctx.Client.Dispose();
-                            ctx.Client = null;
+                            client.Dispose();
                         }
                     }
 
