@@ -211,13 +211,15 @@ namespace Evritra.Voice.Message
             _isNamedPipeServerExit = true;
             _namedPipeListenDone.Set();
 
+            // Clearing the client list raises CollectionChanged with a count of zero, which sets
+            // the already-open gate again. It goes first: the listener may still hold the pipe of
+            // the connected client, and disposing that before its context is cleared would raise
+            // Disconnect.
+            RemoveAllClientContext();
             // Disposing the waiting pipe ends its pending BeginWaitForConnection.
             // AcceptClientCallback then either sees the exit flag or catches the resulting
             // exception.
             ReleaseListenser();
-            // Clearing the client list raises CollectionChanged with a count of zero, which sets
-            // the already-open gate again.
-            RemoveAllClientContext();
             // Stopped is raised by the listener thread as it ends, so it has reached the
             // subscribers by the time this returns.
             _acceptClientThread?.Join();
@@ -622,8 +624,15 @@ namespace Evritra.Voice.Message
                 Logger.Instance.Warn(ClassName, "NamedPipeReadCallback", "Exception {0} disconnect - {1}",
                     ctx.Name, e.Message);
 
-                // Any failure while reading or parsing ends the client's session: the stream is
-                // released and Disconnect is raised.
+                // A context released while this read ran (Client cleared) stops here, as at the
+                // top, without raising Disconnect.
+                if (ctx.Client == null)
+                {
+                    return;
+                }
+
+                // Any other failure while reading or parsing ends the client's session: the stream
+                // is released and Disconnect is raised.
                 RemoveClientContext(ctx);
 
                 ChannelNotifyEvent?.Invoke(ChannelEvent.Disconnect, ctx);
