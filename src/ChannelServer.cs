@@ -411,11 +411,11 @@ namespace Evritra.Voice.Message
                 catch (Exception e)
                 {
                     Logger.Instance.Error(ClassName, "AcceptClientProc", "EX : " + e.Message);
-                    // On failure with at most one client, the thread waits on the gate with no
-                    // time limit, until that client leaves or the channel stops. Otherwise it
-                    // retries after 10 seconds for five attempts, then every 10 minutes; the gate
-                    // can cut either wait short.
-                    if ((_clientContexts != null) && (_clientContexts.Count <= 1))
+                    // On failure with one client connected, the thread waits on the gate with no
+                    // time limit, until that client leaves or the channel stops. Otherwise, as when
+                    // the name is taken with no client, it retries after 10 seconds for five
+                    // attempts, then every 10 minutes; the gate can cut either wait short.
+                    if ((_clientContexts != null) && (_clientContexts.Count == 1))
                     {
                         _namedPipeListenDone.WaitOne();
                     }
@@ -462,6 +462,10 @@ namespace Evritra.Voice.Message
                 if (namedPipeServerStream.IsConnected == false)
                 {
                     Logger.Instance.Error(ClassName, "AcceptClientCallback", "NamedPipeServerStream.IsConnected=false");
+                    // No context is added, so the instance is released and the gate opened here
+                    // for the listener to build the next one.
+                    ReleaseListenser();
+                    _namedPipeListenDone.Set();
                     return;
                 }
 
@@ -486,6 +490,13 @@ namespace Evritra.Voice.Message
             catch (Exception e)
             {
                 Logger.Instance.Error(ClassName, "AcceptClientCallback", "Exception={0}", e.Message);
+                // A failed wait of the instance still listening, before any context was added, is
+                // handled as above; one left over from an earlier start is only logged.
+                if ((_clientContexts.Count < 1) && _currentListener.Any(info => info.Server == ar.AsyncState))
+                {
+                    ReleaseListenser();
+                    _namedPipeListenDone.Set();
+                }
             }
         }
 
@@ -549,7 +560,7 @@ namespace Evritra.Voice.Message
 
                     // Example: the cache holds HeaderSize + 3 bytes but contentLength is 10. The
                     // loop stops and keeps the bytes until later reads bring the other 7.
-                    if (ctx.ReadCache.Count < (HEADER_SIZE + hdr.contentLength))
+                    if (ctx.ReadCache.Count - HEADER_SIZE < hdr.contentLength)
                     {
                         break;
                     }
@@ -655,57 +666,60 @@ namespace Evritra.Voice.Message
                 return 0x00;
             }
 
+            // The counter and the table are changed under the lock that PopupCallback and the
+            // timer handler take, so no removal or other send runs in between.
             lock (_messageCbList)
             {
                 _lastSerialnum++;
-            }
 
-            // Wrap-around: from 0xFFFE the increment gives 0xFFFF, and from 0xFFFF it overflows to
-            // 0. Both cases restart numbering at 1, so 0 and 0xFFFF are never handed out here.
-            if (_lastSerialnum >= 0xFFFF || _lastSerialnum == 0x00)
-            {
-                Logger.Instance.Info(ClassName, "PushCallback", "serial number is 0xff");
-                _lastSerialnum = 0x01;
-            }
 
-            // Scans upward from the new value for a serial with no pending callback. Example: if
-            // serials 5 and 6 are still waiting and the counter reaches 5, the new callback gets
-            // 7.
-            while (_lastSerialnum < 0xFFFF)
-            {
-                if (_messageCbList.ContainsKey(_lastSerialnum) == false)
+                // Wrap-around: from 0xFFFE the increment gives 0xFFFF, and from 0xFFFF it overflows to
+                // 0. Both cases restart numbering at 1, so 0 and 0xFFFF are never handed out here.
+                if (_lastSerialnum >= 0xFFFF || _lastSerialnum == 0x00)
                 {
-                    MessageCallbackItem cbItem = new MessageCallbackItem();
-                    cbItem.Callback = callbak;
-                    // One-shot 10-second timer carrying the serial as its state;
-                    // OnSendMessageTimer uses the serial to find and expire this entry.
-                    cbItem.OverTimer = new Timer(this.OnSendMessageTimer, _lastSerialnum, 10000, Timeout.Infinite);
-                    _messageCbList.Add(_lastSerialnum, cbItem);
-
-                    Logger.Instance.Info(ClassName, "PushCallback", string.Format("Add Msg callback {0}", _lastSerialnum));
-                    return _lastSerialnum;
+                    Logger.Instance.Info(ClassName, "PushCallback", "serial number is 0xff");
+                    _lastSerialnum = 0x01;
                 }
-                _lastSerialnum++;
+
+                // Scans upward from the new value for a serial with no pending callback. Example: if
+                // serials 5 and 6 are still waiting and the counter reaches 5, the new callback gets
+                // 7.
+                while (_lastSerialnum < 0xFFFF)
+                {
+                    if (_messageCbList.ContainsKey(_lastSerialnum) == false)
+                    {
+                        MessageCallbackItem cbItem = new MessageCallbackItem();
+                        cbItem.Callback = callbak;
+                        // One-shot 10-second timer carrying the serial as its state;
+                        // OnSendMessageTimer uses the serial to find and expire this entry.
+                        cbItem.OverTimer = new Timer(this.OnSendMessageTimer, _lastSerialnum, 10000, Timeout.Infinite);
+                        _messageCbList.Add(_lastSerialnum, cbItem);
+
+                        Logger.Instance.Info(ClassName, "PushCallback", string.Format("Add Msg callback {0}", _lastSerialnum));
+                        return _lastSerialnum;
+                    }
+                    _lastSerialnum++;
+                }
+
+                // Reached only when every serial from the counter up to 0xFFFE is pending. All pending
+                // callbacks are ended with Timeout, the table is emptied, and the new callback takes
+                // serial 1.
+                Logger.Instance.Error(ClassName, "PushCallback", "Callback list overflow, empty list.");
+                foreach (MessageCallbackItem cbItem in _messageCbList.Values)
+                {
+                    cbItem.OverTimer.Dispose();
+                    cbItem.Callback?.Invoke(MsgFinishReason.Timeout, null);
+                }
+                _messageCbList.Clear();
+                _lastSerialnum = 0x01;
+
+                MessageCallbackItem cbItemNew = new MessageCallbackItem();
+                cbItemNew.Callback = callbak;
+                cbItemNew.OverTimer = new Timer(this.OnSendMessageTimer, _lastSerialnum, 10000, 10000);
+                _messageCbList.Add(_lastSerialnum, cbItemNew);
+
+                return _lastSerialnum;
             }
-
-            // Reached only when every serial from the counter up to 0xFFFE is pending. All pending
-            // callbacks are ended with Timeout, the table is emptied, and the new callback takes
-            // serial 1.
-            Logger.Instance.Error(ClassName, "PushCallback", "Callback list overflow, empty list.");
-            foreach (MessageCallbackItem cbItem in _messageCbList.Values)
-            {
-                cbItem.OverTimer.Dispose();
-                cbItem.Callback?.Invoke(MsgFinishReason.Timeout, null);
-            }
-            _messageCbList.Clear();
-            _lastSerialnum = 0x01;
-
-            MessageCallbackItem cbItemNew = new MessageCallbackItem();
-            cbItemNew.Callback = callbak;
-            cbItemNew.OverTimer = new Timer(this.OnSendMessageTimer, _lastSerialnum, 10000, 10000);
-            _messageCbList.Add(_lastSerialnum, cbItemNew);
-
-            return _lastSerialnum;
         }
 
         /// <summary>

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO.Pipes;
+using System.Threading;
 using Evritra.Voice.Common;
 using Xunit;
 
@@ -88,6 +90,30 @@ namespace Evritra.Voice.Message.Tests
             Assert.True(Guid.TryParse(RegistryManager.GetNamedpipeName(null), out name));
             RegisterMonitor(Connect());
             Assert.True(_controller.IsClientRegistered(ClientType.COMMON_MONITOR_CLIENT));
+        }
+
+        [Fact]
+        public void StartRetriesWhilePipeNameIsTaken()
+        {
+            _controller.Uninitial();
+            _stopped = true;
+            string name = RegistryManager.GetNamedpipeName(null);
+            using (new NamedPipeServerStream(name, PipeDirection.InOut, 1))
+            {
+                Assert.True(ChannelServer.Instance.StartChannel(false));
+                Thread.Sleep(500);
+            }
+            try
+            {
+                using (var client = new NamedPipeClientStream(".", name, PipeDirection.InOut))
+                {
+                    client.Connect(15000);
+                }
+            }
+            finally
+            {
+                ChannelServer.Instance.StopChannel();
+            }
         }
 
         [Theory]
