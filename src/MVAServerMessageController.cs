@@ -57,8 +57,11 @@ namespace Evritra.Voice.Message
 
 		public bool IsClientRegistered(ClientType clientType)
 		{
-			if (this._registeredClientList.ContainsKey(clientType))
-				return true;
+			lock (this._registeredClientList)
+			{
+				if (this._registeredClientList.ContainsKey(clientType))
+					return true;
+			}
 
 			return false;
 		}
@@ -193,8 +196,13 @@ namespace Evritra.Voice.Message
 						{
 							lock (this._registeredClientList)
 							{
-								if (this._registeredClientList.ContainsKey(ctx.ClientType))
+								ClientContext registered;
+								if (this._registeredClientList.TryGetValue(ctx.ClientType, out registered))
 								{
+									// A client refused for a type that another context holds leaves
+									// that registration in place and reports no logout for it.
+									if (registered != ctx)
+										break;
 									this._registeredClientList.Remove(ctx.ClientType);
 								}
 							}
