@@ -70,7 +70,7 @@ namespace Evritra.Voice.Message
             {
                 return null;
             }
-            if (buffer.Length < (HeaderSize + hdr.contentLength))
+            if ((hdr.contentLength < 0) || (buffer.Length - HeaderSize < hdr.contentLength))
             {
                 return null;
             }
@@ -97,7 +97,7 @@ namespace Evritra.Voice.Message
             {
                 return null;
             }
-            if (buffer.Length < (HeaderSize + hdr.contentLength))
+            if ((hdr.contentLength < 0) || (buffer.Length - HeaderSize < hdr.contentLength))
             {
                 return null;
             }
