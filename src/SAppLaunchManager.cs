@@ -21,14 +21,17 @@ namespace Evritra.Voice.Message
                 // any other combination goes through the checks below.
                 if (Environment.Is64BitOperatingSystem && Environment.Is64BitProcess)
                 {
-                    new Process
+                    using (Process process = new Process
                     {
                         StartInfo =
                         {
                             FileName = pathname,
                             Arguments = param
                         }
-                    }.Start();
+                    })
+                    {
+                        process.Start();
+                    }
                     result = true;
                 }
                 else if (File.Exists(pathname))
@@ -41,14 +44,17 @@ namespace Evritra.Voice.Message
                 {
                     // A path that is not an existing file, such as a bare program name, is still
                     // passed to Process.Start and may resolve or throw.
-                    new Process
+                    using (Process process = new Process
                     {
                         StartInfo =
                         {
                             FileName = pathname,
                             Arguments = param
                         }
-                    }.Start();
+                    })
+                    {
+                        process.Start();
+                    }
                     result = true;
                 }
             }
@@ -78,9 +84,7 @@ namespace Evritra.Voice.Message
             uint result = 0u;
             try
             {
-                // args is never passed to activation (null is sent); it only appears in the log
-                // line.
-                new ApplicationActivationManager().ActivateApplication(fullname, null, ActivateOptions.None, out result);
+                new ApplicationActivationManager().ActivateApplication(fullname, args, ActivateOptions.None, out result);
                 Logger.Instance.Info("SAppLaunchManager", "LaunchUniversalApp", string.Format("app={0} args={1} pid={2}", fullname, args, result), Array.Empty<object>());
             }
             catch (Exception ex)

@@ -38,7 +38,7 @@ namespace Evritra.Voice.Message.Tests
             File.WriteAllText(script, "#!/bin/sh\necho $$ > " + output + "\n");
             Process.Start("chmod", "+x " + script).WaitForExit();
 
-            uint pid = SAppLaunchManager.LaunchUniversalApp(script, "ignored");
+            uint pid = SAppLaunchManager.LaunchUniversalApp(script, "start");
             Assert.NotEqual(0u, pid);
             Assert.Equal(pid.ToString(), WaitForFile(output));
             Assert.Equal(0u, SAppLaunchManager.LaunchUniversalApp("/no/such/app"));
