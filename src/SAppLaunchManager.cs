@@ -12,7 +12,7 @@ namespace Evritra.Voice.Message
             bool result = false;
             if (string.IsNullOrEmpty(pathname))
             {
-                Logger.Instance.Error("SAppLaunchManager", "LaunchDesktopApp", "End, pathname is null", Array.Empty<object>());
+                Logger.Instance.Error("SAppLaunchManager", "LaunchDesktopApp", "End, pathname is null");
                 return false;
             }
             try
@@ -61,21 +61,13 @@ namespace Evritra.Voice.Message
             catch (Exception e)
             {
                 Logger.Instance.Error("SAppLaunchManager", "LaunchDesktopApp",
-                    "End, open app {0} fail, exception is: {1}", new object[]
-                    {
-                        pathname,
-                        e.Message
-                    });
+                    "End, open app {0} fail, exception is: {1}", pathname, e.Message);
                 // Any exception from any launch path is logged and reported as false, never
                 // rethrown.
                 return false;
             }
             Logger.Instance.Info("SAppLaunchManager", "LaunchDesktopApp", "End, pathname is: {0}, result is {1}",
-                new object[]
-                {
-                    pathname,
-                    result
-                });
+                pathname, result);
             return result;
         }
 
@@ -85,14 +77,14 @@ namespace Evritra.Voice.Message
             try
             {
                 new ApplicationActivationManager().ActivateApplication(fullname, args, ActivateOptions.None, out result);
-                Logger.Instance.Info("SAppLaunchManager", "LaunchUniversalApp", string.Format("app={0} args={1} pid={2}", fullname, args, result), Array.Empty<object>());
+                Logger.Instance.Info("SAppLaunchManager", "LaunchUniversalApp", string.Format("app={0} args={1} pid={2}", fullname, args, result));
             }
             catch (Exception ex)
             {
                 // Zero is the failure value, so a caller cannot tell a failed activation from a
                 // missing pid.
                 result = 0u;
-                Logger.Instance.Error("SAppLaunchManager", "LaunchUniversalApp", ex.Message ?? "", Array.Empty<object>());
+                Logger.Instance.Error("SAppLaunchManager", "LaunchUniversalApp", ex.Message ?? "");
             }
             return result;
         }
