@@ -85,10 +85,10 @@ namespace Evritra.Voice.Message
         /// HEAD + BUFFER -> BUFFER
         /// </summary>
         /// <param name="buffer"></param>
-        /// <param name="lenght"></param>
+        /// <param name="length"></param>
         /// <param name="serialnum"></param>
         /// <returns></returns>
-        public static byte[] UnpackageBuffer(byte[] buffer, ref int lenght, ref UInt16 serialnum)
+        public static byte[] UnpackageBuffer(byte[] buffer, ref int length, ref UInt16 serialnum)
         {
             // A buffer shorter than HeaderSize yields a default header whose flag is 0, so it
             // fails the marker check and null is returned.
@@ -104,9 +104,9 @@ namespace Evritra.Voice.Message
 
             byte[] content = new byte[hdr.contentLength];
             Buffer.BlockCopy(buffer, HeaderSize, content, 0, hdr.contentLength);
-            // The ref values are written only on success; on a null return the caller's lenght and
+            // The ref values are written only on success; on a null return the caller's length and
             // serialnum keep their previous values.
-            lenght = hdr.contentLength;
+            length = hdr.contentLength;
             serialnum = hdr.serialnum;
             return content;
         }
