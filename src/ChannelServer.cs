@@ -219,7 +219,7 @@ namespace Evritra.Voice.Message
             // Disposing the waiting pipe ends its pending BeginWaitForConnection.
             // AcceptClientCallback then either sees the exit flag or catches the resulting
             // exception.
-            ReleaseListenser();
+            ReleaseListener();
             // Stopped is raised by the listener thread as it ends, so it has reached the
             // subscribers by the time this returns.
             _acceptClientThread?.Join();
@@ -265,7 +265,7 @@ namespace Evritra.Voice.Message
                     Logger.Instance.Debug(ClassName, "SendMessage", 
                         string.Format("serialnum {0}, message {1}", serial, message));
 
-                    byte packetType = 0x00;
+                    byte packetType = (byte)PackageType.Request;
                     // The encrypt flag only changes the type byte; the content written is the
                     // UTF-8 text exactly as passed.
                     if (encrypt == true)
@@ -368,12 +368,12 @@ namespace Evritra.Voice.Message
                     }
 
                     // Allow authenticated users, deny network
-                    var allowEveryone = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
+                    var authenticatedUsers = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
                     // Authenticated local users may read, write and create instances. The deny
                     // entry for the network SID takes precedence, so remote callers are refused
                     // even when they are authenticated.
                     var pipeSecurity = new PipeSecurity();
-                    pipeSecurity.SetAccessRule(new PipeAccessRule(allowEveryone, PipeAccessRights.ReadWrite | PipeAccessRights.CreateNewInstance, AccessControlType.Allow));
+                    pipeSecurity.SetAccessRule(new PipeAccessRule(authenticatedUsers, PipeAccessRights.ReadWrite | PipeAccessRights.CreateNewInstance, AccessControlType.Allow));
                     var networkUser = new SecurityIdentifier(WellKnownSidType.NetworkSid, null);
                     pipeSecurity.AddAccessRule(new PipeAccessRule(networkUser, PipeAccessRights.FullControl, AccessControlType.Deny));
 
@@ -400,8 +400,7 @@ namespace Evritra.Voice.Message
                         ChannelNotifyEvent?.Invoke(ChannelEvent.Started, null);
                     }
 
-                    var callback = new AsyncCallback(AcceptClientCallback);
-                    namedPipeServer.BeginWaitForConnection(callback, namedPipeServer);
+                    namedPipeServer.BeginWaitForConnection(new AsyncCallback(AcceptClientCallback), namedPipeServer);
 
                     // Blocks until the connected client is gone or StopChannel runs. The accepted
                     // pipe stays open meanwhile, and the next pass then builds a new instance for
@@ -464,7 +463,7 @@ namespace Evritra.Voice.Message
                     Logger.Instance.Error(ClassName, "AcceptClientCallback", "NamedPipeServerStream.IsConnected=false");
                     // No context is added, so the instance is released and the gate opened here
                     // for the listener to build the next one.
-                    ReleaseListenser();
+                    ReleaseListener();
                     _namedPipeListenDone.Set();
                     return;
                 }
@@ -494,7 +493,7 @@ namespace Evritra.Voice.Message
                 // handled as above; one left over from an earlier start is only logged.
                 if ((_clientContexts.Count < 1) && _currentListener.Any(info => info.Server == ar.AsyncState))
                 {
-                    ReleaseListenser();
+                    ReleaseListener();
                     _namedPipeListenDone.Set();
                 }
             }
@@ -656,12 +655,12 @@ namespace Evritra.Voice.Message
         /// <summary>
         /// Push callback to list
         /// </summary>
-        /// <param name="callbak"></param>
+        /// <param name="callback"></param>
         /// <returns></returns>
-        private UInt16 PushCallback(MessageCallback callbak)
+        private UInt16 PushCallback(MessageCallback callback)
         {
             // Serial 0, meaning no reply tracking, is returned when there is no callback.
-            if ((_messageCbList == null) || (callbak == null))
+            if ((_messageCbList == null) || (callback == null))
             {
                 return 0x00;
             }
@@ -689,7 +688,7 @@ namespace Evritra.Voice.Message
                     if (_messageCbList.ContainsKey(_lastSerialnum) == false)
                     {
                         MessageCallbackItem cbItem = new MessageCallbackItem();
-                        cbItem.Callback = callbak;
+                        cbItem.Callback = callback;
                         // One-shot 10-second timer carrying the serial as its state;
                         // OnSendMessageTimer uses the serial to find and expire this entry.
                         cbItem.OverTimer = new Timer(this.OnSendMessageTimer, _lastSerialnum, 10000, Timeout.Infinite);
@@ -714,7 +713,7 @@ namespace Evritra.Voice.Message
                 _lastSerialnum = 0x01;
 
                 MessageCallbackItem cbItemNew = new MessageCallbackItem();
-                cbItemNew.Callback = callbak;
+                cbItemNew.Callback = callback;
                 cbItemNew.OverTimer = new Timer(this.OnSendMessageTimer, _lastSerialnum, 10000, 10000);
                 _messageCbList.Add(_lastSerialnum, cbItemNew);
 
@@ -923,9 +922,9 @@ namespace Evritra.Voice.Message
         }
         #endregion
 
-        #region Private - Listenser operator
+        #region Private - Listener operator
 
-        private bool ReleaseListenser()
+        private bool ReleaseListener()
         {
             if (_currentListener == null)
             {
@@ -952,7 +951,7 @@ namespace Evritra.Voice.Message
             }
             catch (Exception e)
             {
-                Logger.Instance.Error(ClassName, "ReleaseListenser", "Exception : " + e.Message);
+                Logger.Instance.Error(ClassName, "ReleaseListener", "Exception : " + e.Message);
                 return false;
             }
 
