@@ -138,13 +138,13 @@ namespace Evritra.Voice.Message
 										this._registeredClientList.Add(type, ctx);
 
 										Logger.Instance.Info(ClassName, "OnChannelMessageEvent", "New Client: {0} is Registered", type.ToString());
-										string message2 = JsonConvert.SerializeObject(new RegisterResultData
+										string registerResult = JsonConvert.SerializeObject(new RegisterResultData
 										{
 											Version = "2.0",
 											Result = true,
 											ResultCode = (int)ResultCode.Success
 										});
-										ChannelServer.Instance.ResponseMessage(ctx, message2, serialnum, false);
+										ChannelServer.Instance.ResponseMessage(ctx, registerResult, serialnum, false);
 										NotifyEvent?.Invoke(MessageNotify.ClientLogin, type, ctx, 0);
 									}
 								}
